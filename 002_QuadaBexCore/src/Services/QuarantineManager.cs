@@ -156,3 +156,13 @@ public sealed class QuarantineManager
         await JsonSerializer.SerializeAsync(stream, _records, cancellationToken: ct);
     }
 }
+
+public sealed class QuarantineRecord
+{
+    public string Id { get; set; } = string.Empty;
+    public string OriginalPath { get; set; } = string.Empty;
+    public string QuarantinePath { get; set; } = string.Empty;
+    public string ThreatName { get; set; } = string.Empty;
+    public string FileHash { get; set; } = string.Empty;
+    public DateTime QuarantinedAt { get; set; }
+}

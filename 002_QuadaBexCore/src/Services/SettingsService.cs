@@ -20,7 +20,11 @@ public sealed class SettingsService
         Converters = { new JsonStringEnumConverter() }
     };
 
-    public AppSettings Settings { get; private set; } = new();
+    /// <summary>
+    /// One object for the program's lifetime: the engine, monitor and scheduler hold it, so loading
+    /// copies into it rather than replacing it.
+    /// </summary>
+    public AppSettings Settings { get; } = new();
 
     public SettingsService(string? dataDirectory = null)
     {
@@ -37,15 +41,16 @@ public sealed class SettingsService
         // file.
         if (!File.Exists(_settingsPath))
         {
-            Settings = new AppSettings();
             await SaveAsync(ct);
             return;
         }
 
         await using var stream = File.OpenRead(_settingsPath);
         var loaded = await JsonSerializer.DeserializeAsync<AppSettings>(stream, _jsonOptions, ct);
-        // A file holding JSON null yields defaults rather than a null Settings.
-        Settings = loaded ?? new AppSettings();
+        // A file holding JSON null keeps the defaults.
+        if (loaded is not null)
+            foreach (var property in typeof(AppSettings).GetProperties())
+                property.SetValue(Settings, property.GetValue(loaded));
     }
 
     public async Task SaveAsync(CancellationToken ct = default)

@@ -89,15 +89,22 @@ public sealed class SignatureDatabase
     /// </summary>
     public IEnumerable<ThreatDetection> CheckHeuristics(string filePath, long fileSize)
     {
-        // Only files with a listed extension or no extension are examined; a ".txt" file returns
-        // here before the credential-lure check below.
+        var fileName = Path.GetFileName(filePath).ToLowerInvariant();
+        var extension = Path.GetExtension(filePath).ToLowerInvariant();
+
+        // "&&" binds tighter than "or" in patterns? No: "is .txt or .doc or .pdf" is one pattern,
+        // so the test is name contains "password" and extension is one of the three.
+        if (fileName.Contains("password") && extension is ".txt" or ".doc" or ".pdf")
+        {
+            yield return CreateHeuristicDetection(filePath, "Credential Lure Document", "Filename suggests credential harvesting", ThreatSeverity.Medium);
+        }
+
+        // Beyond the credential-lure check above, only files with a listed extension or no
+        // extension are examined.
         if (!ShouldAnalyze(filePath))
         {
             yield break;
         }
-
-        var fileName = Path.GetFileName(filePath).ToLowerInvariant();
-        var extension = Path.GetExtension(filePath).ToLowerInvariant();
 
         // Breaks after the first match so one file gives at most one double-extension detection.
         foreach (var pattern in DoubleExtensionPatterns)
@@ -107,13 +114,6 @@ public sealed class SignatureDatabase
                 yield return CreateHeuristicDetection(filePath, "Double Extension Masquerade", "File uses a double extension to disguise executable content", ThreatSeverity.High);
                 break;
             }
-        }
-
-        // "&&" binds tighter than "or" in patterns? No: "is .txt or .doc or .pdf" is one pattern,
-        // so the test is name contains "password" and extension is one of the three.
-        if (fileName.Contains("password") && extension is ".txt" or ".doc" or ".pdf")
-        {
-            yield return CreateHeuristicDetection(filePath, "Credential Lure Document", "Filename suggests credential harvesting", ThreatSeverity.Medium);
         }
 
         if (fileName is "svchost.exe" or "csrss.exe" or "lsass.exe")

@@ -13,12 +13,11 @@ namespace QuadaBex.Core.Services;
 public sealed class SystemHealthService
 {
     /// <summary>
-    /// Matched against Process.ProcessName, which has no ".exe", so "nc.exe" here never equals a
-    /// process name.
+    /// Matched against Process.ProcessName, which has no ".exe".
     /// </summary>
     private static readonly HashSet<string> SuspiciousProcessNames = new(StringComparer.OrdinalIgnoreCase)
     {
-        "mimikatz", "pwdump", "wce", "procdump", "nc.exe", "ncat", "nmap"
+        "mimikatz", "pwdump", "wce", "procdump", "nc", "ncat", "nmap"
     };
 
     public async Task<SystemSecurityStatus> GetSecurityStatusAsync(CancellationToken ct = default)
@@ -215,9 +214,8 @@ public sealed class SystemHealthService
             return true;
         }
 
-        // ProcessName carries no extension, so this branch only applies to names that themselves
-        // end in ".exe".
-        if (name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && normalizedPath.Contains(@"\temp\") && !normalizedPath.Contains(@"\windows\"))
+        // ProcessName carries no extension, so the executable is recognised by its file path.
+        if (normalizedPath.EndsWith(".exe") && normalizedPath.Contains(@"\temp\") && !normalizedPath.Contains(@"\windows\"))
         {
             reason = "Executable running from temp directory";
             return true;
