@@ -52,7 +52,8 @@ public sealed class SecurityServiceTests : IDisposable
             ["Credential-Dumper-Commands", "Double Extension Masquerade", "EICAR-Test-File"],
             progress.Threats.Select(t => t.ThreatName).Order());
         Assert.Equal("Signature", progress.Threats.Single(t => t.FilePath == eicar).DetectionMethod);
-        await WaitUntil(() => security.Quarantine.Records.Count == 3);
+        await WaitUntil(() => progress.Threats.All(t => t.Quarantined));
+        Assert.Equal(3, security.Quarantine.Records.Count);
         Assert.False(File.Exists(eicar) || File.Exists(dumper) || File.Exists(masquerade));
         Assert.True(File.Exists(excluded) && File.Exists(clean));
 
@@ -84,7 +85,8 @@ public sealed class SecurityServiceTests : IDisposable
         var second = Write("b/eicar.com", Eicar);
         var security = await StartAsync();
         await security.ScanEngine.StartScanAsync(ScanType.Quick);
-        await WaitUntil(() => security.Quarantine.Records.Count == 2);
+        // Marked only once the manifest is saved, so the restart below reads both records.
+        await WaitUntil(() => security.ScanEngine.CurrentProgress.Threats.All(t => t.Quarantined));
         security.Dispose();
 
         security = await StartAsync();
@@ -144,10 +146,10 @@ public sealed class SecurityServiceTests : IDisposable
 
         var dropped = Write("Downloads/dropped.com", Eicar);
 
-        await WaitUntil(() => security.Quarantine.Records.Count == 1);
+        await WaitUntil(() => blocked.Count == 1 && security.Quarantine.Records.Count == 1);
+        Assert.Equal("EICAR-Test-File", blocked[0]);
         Assert.Equal(dropped, security.Quarantine.Records[0].OriginalPath);
         Assert.False(File.Exists(dropped));
-        Assert.Contains("EICAR-Test-File", blocked);
     }
 
     [Fact]
