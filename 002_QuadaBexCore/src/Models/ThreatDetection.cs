@@ -12,8 +12,6 @@ public enum ThreatSeverity
 public enum ThreatCategory
 {
     Malware,
-    Trojan,
-    Ransomware,
     Spyware,
     Heuristic
 }
