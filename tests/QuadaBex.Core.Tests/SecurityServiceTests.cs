@@ -64,6 +64,20 @@ public sealed class SecurityServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task QuickScan_TempInsideProfile_ReportsItsFilesOnce()
+    {
+        // As on Windows, where the temp folder lies in the profile.
+        Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(_home, "AppData", "Local", "Temp"));
+        var eicar = Write("AppData/Local/Temp/eicar.com", Eicar);
+        var security = await StartAsync();
+        security.Settings.AutoQuarantine = false;
+
+        await security.ScanEngine.StartScanAsync(ScanType.Quick);
+
+        Assert.Equal(eicar, security.ScanEngine.CurrentProgress.Threats.Single().FilePath);
+    }
+
+    [Fact]
     public async Task FullScan_Cancelled_ReportsCancelled()
     {
         var security = await StartAsync();

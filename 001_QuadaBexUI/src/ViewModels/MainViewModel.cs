@@ -333,6 +333,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IDisposable
         // again on the next line, replacing the value copied in the constructor.
         await _security.InitializeAsync();
         RealTimeProtection = _security.Settings.RealTimeProtection;
+        // The other settings-backed properties read the loaded values once bindings are told that
+        // every property changed.
+        OnPropertyChanged(string.Empty);
         RefreshQuarantine();
         RefreshExclusions();
         await RefreshStatusAsync();

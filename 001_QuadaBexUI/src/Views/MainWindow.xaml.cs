@@ -156,6 +156,13 @@ public partial class MainWindow : Window
     {
         // Stops the view model from calling into a closed window.
         _viewModel.NotificationRequested -= OnNotificationRequested;
+        // A close that did not come through ExitApplication releases the tray icon and services
+        // here.
+        if (!_isExiting)
+        {
+            _tray?.Dispose();
+            _viewModel.Dispose();
+        }
         base.OnClosed(e);
     }
 }

@@ -24,23 +24,23 @@ public sealed class QuarantineManager
     }
 
     /// <summary>
-    /// Exposes the live list, which changes while quarantine operations run.
+    /// A copy, so callers can enumerate it while quarantine operations change the list.
     /// </summary>
-    public IReadOnlyList<QuarantineRecord> Records => _records;
+    public IReadOnlyList<QuarantineRecord> Records { get { lock (_records) return _records.ToList(); } }
 
     public async Task LoadAsync(CancellationToken ct = default)
     {
         await _lock.WaitAsync(ct);
         try
         {
-            _records.Clear();
+            lock (_records) _records.Clear();
             if (!File.Exists(_manifestPath))
                 return;
 
             await using var stream = File.OpenRead(_manifestPath);
             var records = await JsonSerializer.DeserializeAsync<List<QuarantineRecord>>(stream, cancellationToken: ct);
             if (records is not null)
-                _records.AddRange(records);
+                lock (_records) _records.AddRange(records);
         }
         finally
         {
@@ -75,7 +75,7 @@ public sealed class QuarantineManager
                 QuarantinedAt = DateTime.UtcNow
             };
 
-            _records.Add(record);
+            lock (_records) _records.Add(record);
             await SaveManifestAsync(ct);
             threat.Quarantined = true;
             return true;
@@ -110,7 +110,7 @@ public sealed class QuarantineManager
             File.Move(record.QuarantinePath, record.OriginalPath);
             // The record is dropped only after the move succeeds, so a failed restore keeps it
             // listed.
-            _records.Remove(record);
+            lock (_records) _records.Remove(record);
             await SaveManifestAsync(ct);
             return true;
         }
@@ -139,7 +139,7 @@ public sealed class QuarantineManager
             if (File.Exists(record.QuarantinePath))
                 File.Delete(record.QuarantinePath);
 
-            _records.Remove(record);
+            lock (_records) _records.Remove(record);
             await SaveManifestAsync(ct);
             return true;
         }

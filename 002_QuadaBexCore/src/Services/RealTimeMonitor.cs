@@ -12,6 +12,7 @@ public sealed class RealTimeMonitor : IDisposable
     private readonly AppSettings _settings;
     private readonly List<FileSystemWatcher> _watchers = new();
     private readonly SemaphoreSlim _analysisLock = new(1, 1);
+    private readonly HashSet<string> _pending = new();
     private bool _isRunning;
 
     public event EventHandler<ThreatDetection>? ThreatDetected;
@@ -84,14 +85,17 @@ public sealed class RealTimeMonitor : IDisposable
     private async Task AnalyzeAsync(string filePath)
     {
         if (!_settings.RealTimeProtection) return;
-        // One analysis at a time; a burst of events queues behind this lock, each paying the delay
-        // below.
+        // One analysis at a time. Events for a file that is already waiting add none, since the
+        // waiting analysis reads it after they fire.
+        lock (_pending)
+            if (!_pending.Add(filePath)) return;
         await _analysisLock.WaitAsync();
         try
         {
             // A write may still be in progress when the event fires, so the file is read only
             // after this pause.
             await Task.Delay(500); // wait for file write to complete
+            lock (_pending) _pending.Remove(filePath);
             if (!File.Exists(filePath)) return;
 
             var threat = await _scanEngine.AnalyzeFileAsync(filePath);

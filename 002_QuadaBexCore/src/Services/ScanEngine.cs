@@ -38,7 +38,11 @@ public sealed class ScanEngine
         // Linking to the caller's token lets both the caller and CancelScan stop the same scan.
         _scanCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var token = _scanCts.Token;
-        var paths = GetScanPaths(scanType, customPaths).ToList();
+        var roots = GetScanPaths(scanType, customPaths).Select(Path.TrimEndingDirectorySeparator)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        // A root inside another one, as Startup and Temp lie in the profile, is left to the outer
+        // root, so no file is counted, scanned or reported twice.
+        var paths = roots.Where(p => !roots.Any(root => root != p && IsWithin(p, root))).ToList();
         var startTime = DateTime.UtcNow;
 
         // Reset must precede the counting pass so the status is Running and IsScanning blocks
@@ -306,12 +310,14 @@ public sealed class ScanEngine
             yield return drive.RootDirectory.FullName;
     }
 
+    private bool IsExcluded(string path) => _settings.ExcludedPaths.Any(ex => IsWithin(path, ex));
+
     /// <summary>
-    /// Prefix match, ignoring case: an exclusion of a folder path also excludes any sibling whose
-    /// name begins with that text.
+    /// The folder itself or anything below it, ignoring case; "C:\Tools" does not hold "C:\Tools2".
     /// </summary>
-    private bool IsExcluded(string path) =>
-        _settings.ExcludedPaths.Any(ex => path.StartsWith(ex, StringComparison.OrdinalIgnoreCase));
+    private static bool IsWithin(string path, string folder) =>
+        folder.Length > 0 && (path.Equals(folder, StringComparison.OrdinalIgnoreCase) || path.StartsWith(
+            Path.EndsInDirectorySeparator(folder) ? folder : folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase));
 
     private void ResetProgress(ScanType scanType)
     {

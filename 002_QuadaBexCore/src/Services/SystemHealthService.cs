@@ -43,9 +43,10 @@ public sealed class SystemHealthService
 
     public IEnumerable<ProcessInfo> GetRunningProcesses()
     {
-        // Lazy; each process is examined only when the caller enumerates.
+        // Lazy; each process is examined only when the caller enumerates, and released after.
         foreach (var process in Process.GetProcesses())
         {
+            using var handle = process;
             string filePath;
             try
             {
