@@ -65,14 +65,14 @@ public sealed class WindowsDefenderService
     {
         // Any type other than Full maps to a quick scan.
         var scanTypeValue = scanType == ScanType.Full ? "FullScan" : "QuickScan";
-        var scanPath = Path.Combine(
+        var mpCmdRunPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Windows Defender", "MpCmdRun.exe");
 
-        if (!File.Exists(scanPath))
+        if (!File.Exists(mpCmdRunPath))
         {
-            scanPath = @"C:\Program Files\Windows Defender\MpCmdRun.exe";
-            if (!File.Exists(scanPath))
+            mpCmdRunPath = @"C:\Program Files\Windows Defender\MpCmdRun.exe";
+            if (!File.Exists(mpCmdRunPath))
             {
                 // When no executable is found the scan is requested through WMI instead.
                 return StartScanViaWmi(scanTypeValue);
@@ -83,7 +83,7 @@ public sealed class WindowsDefenderService
         {
             var processInfo = new ProcessStartInfo
             {
-                FileName = scanPath,
+                FileName = mpCmdRunPath,
                 Arguments = $"-Scan -ScanType {scanTypeValue}",
                 UseShellExecute = false,
                 CreateNoWindow = true
@@ -137,7 +137,7 @@ public sealed class WindowsDefenderService
                     ThreatName = obj["ThreatName"]?.ToString() ?? "Unknown",
                     ResourcePath = (obj["Resources"] as string[])?.FirstOrDefault() ?? obj["ProcessName"]?.ToString() ?? string.Empty,
                     DetectedAt = ParseWmiDate(obj["InitialDetectionTime"]) ?? DateTime.MinValue,
-                    ActionTaken = (obj["ActionSuccess"] is true ? "Removed" : "Detected")
+                    ActionTaken = obj["ActionSuccess"] is true ? "Removed" : "Detected"
                 });
 
                 // Stops once maxResults entries are gathered; a maxResults of 0 or less still
@@ -158,11 +158,11 @@ public sealed class WindowsDefenderService
 
     private static bool UpdateDefinitionsInternal()
     {
-        var updatePath = Path.Combine(
+        var mpCmdRunPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Windows Defender", "MpCmdRun.exe");
 
-        if (!File.Exists(updatePath))
+        if (!File.Exists(mpCmdRunPath))
         {
             return false;
         }
@@ -171,7 +171,7 @@ public sealed class WindowsDefenderService
         {
             var processInfo = new ProcessStartInfo
             {
-                FileName = updatePath,
+                FileName = mpCmdRunPath,
                 Arguments = "-SignatureUpdate",
                 UseShellExecute = false,
                 CreateNoWindow = true
