@@ -1,4 +1,3 @@
-using System.IO;
 using QuadaBex.Core.Models;
 
 namespace QuadaBex.Core.Services;
@@ -94,7 +93,7 @@ public sealed class RealTimeMonitor : IDisposable
         {
             // A write may still be in progress when the event fires, so the file is read only
             // after this pause.
-            await Task.Delay(500); // wait for file write to complete
+            await Task.Delay(500);
             lock (_pending) _pending.Remove(filePath);
             if (!File.Exists(filePath)) return;
 

@@ -133,7 +133,7 @@ public sealed class ScanEngine
                 return null;
 
             // When several heuristics match, only the most severe is reported; for example,
-            // severities 2 and 5 report the 5.
+            // High and Critical report the Critical.
             var worst = heuristicHits.OrderByDescending(h => h.Severity).First();
             worst.FileHash = hash;
             worst.FileSize = fileInfo.Length;

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -92,8 +91,8 @@ public sealed class SignatureDatabase
         var fileName = Path.GetFileName(filePath).ToLowerInvariant();
         var extension = Path.GetExtension(filePath).ToLowerInvariant();
 
-        // "&&" binds tighter than "or" in patterns? No: "is .txt or .doc or .pdf" is one pattern,
-        // so the test is name contains "password" and extension is one of the three.
+        // "is .txt or .doc or .pdf" is one pattern, so the test is name contains "password" and
+        // extension is one of the three.
         if (fileName.Contains("password") && extension is ".txt" or ".doc" or ".pdf")
         {
             yield return CreateHeuristicDetection(filePath, "Credential Lure Document", "Filename suggests credential harvesting", ThreatSeverity.Medium);
