@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
 using QuadaBex.Core.Models;
